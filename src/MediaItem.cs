@@ -3,6 +3,8 @@ using System.IO;
 
 namespace Shimmer
 {
+    internal enum Kind { Video, Photo }
+
     /// <summary>One file in the library: its path, its name, and how it's shown.</summary>
     internal class MediaItem
     {
