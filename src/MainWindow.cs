@@ -313,8 +313,6 @@ namespace Shimmer
             UpdateDeleteBtn();
         }
 
-        sealed class TextHit { public string Snippet; public double Time; }
-
         // Searching matches what's actually in the video, not just its file name.
         TextHit FindText(MediaItem x, string q)
         {
@@ -716,7 +714,7 @@ namespace Shimmer
             if (!Whisper.Installed && !speechConsent)
             {
                 Menu(anchor != null ? anchor : (FrameworkElement)speechBtn,
-                    "Speech to text runs on this PC (nothing is uploaded) using the free whisper.cpp engine.",
+                    "Speech to text runs on this PC (nothing is uploaded) using the free whisper.cpp engine.", null,
                     "Download it once (about 160 MB) and start", (Action)(() => { speechConsent = true; QueueTranscripts(items, anchor); }),
                     "Not now", (Action)(() => { }));
                 return;

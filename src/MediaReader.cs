@@ -115,10 +115,11 @@ namespace Shimmer
         {
             length = 0; time = 0;
             IMFSample sample;
+            long ts;
             do
             {
                 // stop on a failed read or at the end of the stream
-                if (r.ReadSample(stream, 0, out _, out int flags, out long ts, out sample) < 0 || (flags & EndOfStream) != 0)
+                if (r.ReadSample(stream, 0, out _, out int flags, out ts, out sample) < 0 || (flags & EndOfStream) != 0)
                 { Release(sample); return false; }
             } while (sample == null);                 // (a stream gap: ask again)
             time = ts / 1e7;
