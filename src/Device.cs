@@ -20,6 +20,8 @@ namespace Shimmer
     internal static class Dlna
     {
         const string Service = "urn:schemas-upnp-org:service:AVTransport:1";
+        /// <summary>Where the search goes: the SSDP multicast group, unless a test points it elsewhere.</summary>
+        internal static IPEndPoint Ssdp = new IPEndPoint(IPAddress.Parse("239.255.255.250"), 1900);
 
         public static List<Renderer> Discover()
         {
@@ -29,7 +31,7 @@ namespace Shimmer
             byte[] req = Encoding.ASCII.GetBytes(M[0]);
             using (var u = new UdpClient(0))
             {
-                var ep = new IPEndPoint(IPAddress.Parse("239.255.255.250"), 1900);
+                var ep = Ssdp;
                 // SSDP runs over UDP and may drop a packet, so the search is sent twice.
                 u.Send(req, req.Length, ep); u.Send(req, req.Length, ep);
                 // Replies are collected for 3 seconds, one more than the MX of 2 that lets devices
