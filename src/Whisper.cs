@@ -137,7 +137,6 @@ namespace Shimmer
             using (Process p = Process.Start(psi))
             {
                 // Both streams are drained as they come, so neither fills and stalls whisper.
-                p.OutputDataReceived += delegate { };
                 p.ErrorDataReceived += (s, e) =>
                 {
                     if (string.IsNullOrWhiteSpace(e.Data)) return;
