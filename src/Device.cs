@@ -261,6 +261,10 @@ namespace Shimmer
                             // bytes, giving start 1500 and end 1999; when the count exceeds the
                             // size, start is clamped to 0.
                             if (m.Groups[1].Value.Length == 0 && m.Groups[2].Value.Length > 0) { start = Math.Max(0, total - long.Parse(m.Groups[2].Value)); end = total - 1; }
+                            // A start at or past the end of the file leaves nothing to send, so the
+                            // answer is 416 with the real size rather than a span that runs backwards.
+                            if (start > end)
+                            { byte[] rn = Encoding.ASCII.GetBytes("HTTP/1.1 416 Range Not Satisfiable\r\nContent-Range: bytes */" + total + "\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"); st.Write(rn, 0, rn.Length); return; }
                         }
                         var h = new StringBuilder();
                         h.Append(partial ? "HTTP/1.1 206 Partial Content\r\n" : "HTTP/1.1 200 OK\r\n");
