@@ -164,6 +164,9 @@ namespace Shimmer
         private TcpListener listener;
         private string file, mime;
         private byte[] image;
+        // Serve sets file, mime and image together under this lock, and each request reads them
+        // together under it, so a request never sees half of a switch to the next item.
+        private readonly object gate = new object();
         private readonly string token = Guid.NewGuid().ToString("N");
 
         /// <summary>
@@ -198,21 +201,24 @@ namespace Shimmer
 
         public string Serve(string path, bool photo, int rotation, string localIp)
         {
-            if (photo)
+            lock (gate)
             {
-                // Rotation is applied here, in the re-encoded JPEG at quality 90, so the renderer
-                // receives an upright image.
-                BitmapSource b = MediaTools.LoadPhoto(path, rotation);
-                var enc = new JpegBitmapEncoder { QualityLevel = 90 };
-                enc.Frames.Add(BitmapFrame.Create(b));
-                using (var ms = new MemoryStream())
-                { enc.Save(ms); image = ms.ToArray(); mime = "image/jpeg"; }
+                if (photo)
+                {
+                    // Rotation is applied here, in the re-encoded JPEG at quality 90, so the renderer
+                    // receives an upright image.
+                    BitmapSource b = MediaTools.LoadPhoto(path, rotation);
+                    var enc = new JpegBitmapEncoder { QualityLevel = 90 };
+                    enc.Frames.Add(BitmapFrame.Create(b));
+                    using (var ms = new MemoryStream())
+                    { enc.Save(ms); image = ms.ToArray(); mime = "image/jpeg"; }
+                }
+                else { image = null; mime = Dlna.Mime(path); }
+                file = path;
+                // The token path segment gates access and the extension is kept because some renderers
+                // decide the format from the URL; a photo always ends in .jpg since it is re-encoded.
+                return "http://" + localIp + ":" + Port + "/" + token + "/" + Uri.EscapeDataString(Path.GetFileNameWithoutExtension(path)) + (photo ? ".jpg" : Path.GetExtension(path));
             }
-            else { image = null; mime = Dlna.Mime(path); }
-            file = path;
-            // The token path segment gates access and the extension is kept because some renderers
-            // decide the format from the URL; a photo always ends in .jpg since it is re-encoded.
-            return "http://" + localIp + ":" + Port + "/" + token + "/" + Uri.EscapeDataString(Path.GetFileNameWithoutExtension(path)) + (photo ? ".jpg" : Path.GetExtension(path));
         }
         public string Mime { get { return mime; } }
 
@@ -235,6 +241,8 @@ namespace Shimmer
                     }
                     var lines = hdr.ToString().Split(new string[] { "\r\n" }, StringSplitOptions.None);
                     string[] req = lines[0].Split(' ');
+                    string file, mime; byte[] image;
+                    lock (gate) { file = this.file; mime = this.mime; image = this.image; }
                     // Any path without the per-instance token is answered with 404, so only URLs
                     // handed out by Serve reach the file; this also covers a request before any
                     // file is set.
