@@ -149,9 +149,9 @@ namespace Shimmer
     }
 
     /// <summary>An h.264 + AAC file; frames and samples go in, the file gets finalised at the end.</summary>
-    internal class MediaWriter
+    internal class MediaWriter : IDisposable
     {
-        private readonly IMFSinkWriter w;
+        private IMFSinkWriter w;
         private readonly int video = -1, audio = -1;
         public readonly int Width, Height;
 
@@ -167,34 +167,40 @@ namespace Shimmer
             Check(MFCreateSinkWriterFromURL(path, IntPtr.Zero, a, out w), "create the video file");
             Release(a);
 
-            IMFAttributes enc = NewType(Video, H264);
-            // About 5 bits per pixel per frame, with a floor of 2 Mbit/s; 1920x1080 gives about
-            // 10.4 Mbit/s.
-            Set32(enc, Bitrate, Math.Max(2_000_000, Width * Height * 5));
-            VideoBasics(enc, fpsNum, fpsDen);
-            Check(w.AddStream(enc, out video), "set up the H.264 encoder");
-            IMFAttributes inp = NewType(Video, RGB32);      // we always hand over BGRA
-            VideoBasics(inp, fpsNum, fpsDen);
-            // Positive stride: input frames are read top-down.
-            Set32(inp, DefaultStride, Width * 4);
-            Check(w.SetInputMediaType(video, inp, null), "set up the H.264 encoder");
-            Release(enc); Release(inp);
-
-            if (audioRate > 0)
+            // A failure past this point lets go of the half-made file and the types, so a retry
+            // can write to the same path.
+            IMFAttributes enc = null, inp = null, aenc = null, ain = null;
+            try
             {
-                IMFAttributes aenc = NewType(Audio, AAC);
-                AudioBasics(aenc, audioRate, audioChannels);
-                // AAC only accepts a few fixed rates; this value is in bytes per second.
-                Set32(aenc, AvgBytes, 24000);           // 192 kbit/s
-                Check(w.AddStream(aenc, out audio), "set up the AAC encoder");
-                IMFAttributes ain = NewType(Audio, PCM);
-                AudioBasics(ain, audioRate, audioChannels);
-                Set32(ain, BlockAlign, audioChannels * 2);
-                Set32(ain, AvgBytes, audioRate * audioChannels * 2);
-                Check(w.SetInputMediaType(audio, ain, null), "set up the AAC encoder");
-                Release(aenc); Release(ain);
+                enc = NewType(Video, H264);
+                // About 5 bits per pixel per frame, with a floor of 2 Mbit/s; 1920x1080 gives about
+                // 10.4 Mbit/s.
+                Set32(enc, Bitrate, Math.Max(2_000_000, Width * Height * 5));
+                VideoBasics(enc, fpsNum, fpsDen);
+                Check(w.AddStream(enc, out video), "set up the H.264 encoder");
+                inp = NewType(Video, RGB32);      // we always hand over BGRA
+                VideoBasics(inp, fpsNum, fpsDen);
+                // Positive stride: input frames are read top-down.
+                Set32(inp, DefaultStride, Width * 4);
+                Check(w.SetInputMediaType(video, inp, null), "set up the H.264 encoder");
+
+                if (audioRate > 0)
+                {
+                    aenc = NewType(Audio, AAC);
+                    AudioBasics(aenc, audioRate, audioChannels);
+                    // AAC only accepts a few fixed rates; this value is in bytes per second.
+                    Set32(aenc, AvgBytes, 24000);           // 192 kbit/s
+                    Check(w.AddStream(aenc, out audio), "set up the AAC encoder");
+                    ain = NewType(Audio, PCM);
+                    AudioBasics(ain, audioRate, audioChannels);
+                    Set32(ain, BlockAlign, audioChannels * 2);
+                    Set32(ain, AvgBytes, audioRate * audioChannels * 2);
+                    Check(w.SetInputMediaType(audio, ain, null), "set up the AAC encoder");
+                }
+                Check(w.BeginWriting(), "start writing");
             }
-            Check(w.BeginWriting(), "start writing");
+            catch { Dispose(); throw; }
+            finally { Release(enc); Release(inp); Release(aenc); Release(ain); }
         }
 
         private void VideoBasics(IMFAttributes t, int fpsNum, int fpsDen)
@@ -258,8 +264,11 @@ namespace Shimmer
         public void Finish()
         {
             Check(w.Finish(), "finish the video file");
-            Release(w);
+            Dispose();
         }
+
+        /// <summary>Lets go of the file; before Finish, that leaves it incomplete.</summary>
+        public void Dispose() { Release(w); w = null; }
     }
 
     internal static class MediaTools
@@ -274,7 +283,7 @@ namespace Shimmer
             // Audio is kept only at 44.1 or 48 kHz and mono or stereo; anything else gives a
             // video-only clip.
             bool ok = rd.HasAudio && (rd.Rate == 44100 || rd.Rate == 48000) && (rd.Channels == 1 || rd.Channels == 2);
-            var mw = new MediaWriter(dst, rd.Width, rd.Height, rd.FpsNum, rd.FpsDen, ok ? rd.Rate : 0, rd.Channels);
+            using var mw = new MediaWriter(dst, rd.Width, rd.Height, rd.FpsNum, rd.FpsDen, ok ? rd.Rate : 0, rd.Channels);
             rd.Seek(start);
             byte[] vb = null, ab = null;
             int alen = 0; double at = 0;
@@ -364,7 +373,7 @@ namespace Shimmer
             {
                 // The reel size and rate are fixed at 1280x720 and 30 fps, whatever the sources
                 // are.
-                var mw = new MediaWriter(dst, 1280, 720, 30, 1, mus?.Rate ?? 0, 2);
+                using var mw = new MediaWriter(dst, 1280, 720, 30, 1, mus?.Rate ?? 0, 2);
                 var img = new RenderTargetBitmap(1280, 720, 96, 96, PixelFormats.Pbgra32);
                 var px = new byte[1280 * 720 * 4]; const int row = 1280 * 4;
                 byte[] ab = null;
@@ -385,70 +394,74 @@ namespace Shimmer
                     if (v == null && text == null) continue;
 
                     BitmapSource last = null;
-                    // Each clip gets about Length*30 output frames; output time runs on so clips
-                    // follow with no gap.
-                    for (double t = 0; t < clip.Length; t += Len)
+                    // The clip's reader is released even when rendering or writing it fails.
+                    try
                     {
-                        if (v != null)
+                        // Each clip gets about Length*30 output frames; output time runs on so clips
+                        // follow with no gap.
+                        for (double t = 0; t < clip.Length; t += Len)
                         {
-                            bool fresh = false;
-                            // Source frames are pulled until one reaches the reel time; at the end
-                            // vt becomes MaxValue and the last frame is held.
-                            while (vt < clip.Start + t) { if (!v.Read(MediaReader.FirstVideo, ref vb, out _, out vt)) { vt = double.MaxValue; break; } fresh = true; }
-                            if (fresh && vb != null) last = BitmapSource.Create(v.Width, v.Height, 96, 96, PixelFormats.Bgr32, null, vb, v.Width * 4);
-                        }
-                        BitmapSource src = v != null ? last : text;
-                        // Output frames before the first decoded frame are skipped, which shortens
-                        // the reel.
-                        if (src == null) continue;
-
-                        var d = new DrawingVisual();
-                        using (var dc = d.RenderOpen())
-                        {
-                            dc.DrawRectangle(Brushes.Black, null, new Rect(0, 0, 1280, 720));
-                            // 0.4 s fades at both ends of each clip; clips shorter than 0.8 s
-                            // never reach full opacity.
-                            dc.PushOpacity(Math.Max(0.0, Math.Min(1, Math.Min(t / 0.4, (clip.Length - t) / 0.4))));
-                            double k = v != null ? 1.0 : 1.0 + .08 * t / clip.Length;       // photos drift in as they play
-                            // Fill scaling: the image covers 1280x720 and the excess is cropped
-                            // equally on both sides.
-                            double fit = Math.Max(1280.0 / src.PixelWidth, 720.0 / src.PixelHeight) * k;
-                            double dw = src.PixelWidth * fit, dh = src.PixelHeight * fit;
-                            dc.DrawImage(src, new Rect((1280 - dw) / 2, (720 - dh) / 2, dw, dh));
-                            dc.Pop();
-                        }
-                        img.Clear(); img.Render(d); img.CopyPixels(px, row, 0);
-                        mw.WriteVideo(px, row, outFrame * Len, Len); outFrame++;
-                        written = outFrame * Len;
-
-                        // Music is kept up to 0.5 s ahead of the video and stops at the reel's
-                        // total length.
-                        while (mus != null && atime < Math.Min(total, written + 0.5))
-                        {
-                            if (!mus.Read(MediaReader.FirstAudio, ref ab, out int len, out double t2))
+                            if (v != null)
                             {
-                                // When the music runs out it loops from the start; if it can't be
-                                // read again, the music is dropped.
-                                mus.Seek(0);
-                                if (!mus.Read(MediaReader.FirstAudio, ref ab, out len, out t2)) { mus.Dispose(); mus = null; break; }
+                                bool fresh = false;
+                                // Source frames are pulled until one reaches the reel time; at the end
+                                // vt becomes MaxValue and the last frame is held.
+                                while (vt < clip.Start + t) { if (!v.Read(MediaReader.FirstVideo, ref vb, out _, out vt)) { vt = double.MaxValue; break; } fresh = true; }
+                                if (fresh && vb != null) last = BitmapSource.Create(v.Width, v.Height, 96, 96, PixelFormats.Bgr32, null, vb, v.Width * 4);
                             }
-                            // Stereo 16-bit frames take 4 bytes, so the duration is len/(4*Rate).
-                            double dur = len / (4.0 * mus.Rate);
-                            for (int i = 0; i + 2 <= len; i += 2)   // fade in over the first second, out over the final two
+                            BitmapSource src = v != null ? last : text;
+                            // Output frames before the first decoded frame are skipped, which shortens
+                            // the reel.
+                            if (src == null) continue;
+
+                            var d = new DrawingVisual();
+                            using (var dc = d.RenderOpen())
                             {
-                                // i/4 is the frame index, so both channels of a frame get the same
-                                // gain.
-                                double at = atime + (i / 4) / (double)mus.Rate;
-                                double gain = Math.Min(1, Math.Min(at / 1.0, (total - at) / 2.0));
-                                short s = (short)(BitConverter.ToInt16(ab, i) * Math.Max(0, gain));
-                                ab[i] = (byte)s; ab[i + 1] = (byte)(s >> 8);
+                                dc.DrawRectangle(Brushes.Black, null, new Rect(0, 0, 1280, 720));
+                                // 0.4 s fades at both ends of each clip; clips shorter than 0.8 s
+                                // never reach full opacity.
+                                dc.PushOpacity(Math.Max(0.0, Math.Min(1, Math.Min(t / 0.4, (clip.Length - t) / 0.4))));
+                                double k = v != null ? 1.0 : 1.0 + .08 * t / clip.Length;       // photos drift in as they play
+                                // Fill scaling: the image covers 1280x720 and the excess is cropped
+                                // equally on both sides.
+                                double fit = Math.Max(1280.0 / src.PixelWidth, 720.0 / src.PixelHeight) * k;
+                                double dw = src.PixelWidth * fit, dh = src.PixelHeight * fit;
+                                dc.DrawImage(src, new Rect((1280 - dw) / 2, (720 - dh) / 2, dw, dh));
+                                dc.Pop();
                             }
-                            mw.WriteAudio(ab, len, atime, dur);
-                            atime += dur;
+                            img.Clear(); img.Render(d); img.CopyPixels(px, row, 0);
+                            mw.WriteVideo(px, row, outFrame * Len, Len); outFrame++;
+                            written = outFrame * Len;
+
+                            // Music is kept up to 0.5 s ahead of the video and stops at the reel's
+                            // total length.
+                            while (mus != null && atime < Math.Min(total, written + 0.5))
+                            {
+                                if (!mus.Read(MediaReader.FirstAudio, ref ab, out int len, out double t2))
+                                {
+                                    // When the music runs out it loops from the start; if it can't be
+                                    // read again, the music is dropped.
+                                    mus.Seek(0);
+                                    if (!mus.Read(MediaReader.FirstAudio, ref ab, out len, out t2)) { mus.Dispose(); mus = null; break; }
+                                }
+                                // Stereo 16-bit frames take 4 bytes, so the duration is len/(4*Rate).
+                                double dur = len / (4.0 * mus.Rate);
+                                for (int i = 0; i + 2 <= len; i += 2)   // fade in over the first second, out over the final two
+                                {
+                                    // i/4 is the frame index, so both channels of a frame get the same
+                                    // gain.
+                                    double at = atime + (i / 4) / (double)mus.Rate;
+                                    double gain = Math.Min(1, Math.Min(at / 1.0, (total - at) / 2.0));
+                                    short s = (short)(BitConverter.ToInt16(ab, i) * Math.Max(0, gain));
+                                    ab[i] = (byte)s; ab[i + 1] = (byte)(s >> 8);
+                                }
+                                mw.WriteAudio(ab, len, atime, dur);
+                                atime += dur;
+                            }
+                            progress(written / total);
                         }
-                        progress(written / total);
                     }
-                    if (v != null) v.Dispose();
+                    finally { if (v != null) v.Dispose(); }
                 }
                 mw.Finish();
             }
