@@ -50,14 +50,14 @@ namespace Shimmer
         public int NaturalVideoWidth, NaturalVideoHeight;
         private double volume = 1, rate = 1;
         private bool muted;
+        private readonly EventHandler render;
 
         public VideoEngine()
         {
             // Frames can be up to 2560 px on their long side and are scaled again by WPF, so
             // cheaper scaling is chosen for the view.
             RenderOptions.SetBitmapScalingMode(View, BitmapScalingMode.LowQuality);
-            // Draw when WPF is about to compose a frame, i.e. exactly in beat with the display.
-            CompositionTarget.Rendering += (s, e) => Render();
+            render = (s, e) => Render();
         }
 
         public bool IsOpen => engine != null;
@@ -135,6 +135,9 @@ namespace Shimmer
                 // false.
                 if (hr < 0) { Fail("Couldn't start the Windows video engine (error 0x" + hr.ToString("X8") + ")."); return; }
                 engine = e;
+                // Draw when WPF is about to compose a frame, i.e. exactly in beat with the display.
+                // Stop unhooks it again, so the static event never holds a closed engine.
+                CompositionTarget.Rendering += render;
                 // Settings chosen before a file was open are replayed onto the new engine.
                 engine.SetVolume(volume);
                 engine.SetMuted(muted);
@@ -165,6 +168,7 @@ namespace Shimmer
             gen++;
             if (engine != null)
             {
+                CompositionTarget.Rendering -= render;
                 // Shutdown errors are ignored so the release and reset below always run.
                 try { engine.Shutdown(); } catch { }
                 Release(engine);
