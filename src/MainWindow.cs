@@ -719,17 +719,20 @@ namespace Shimmer
                     "Not now", (Action)(() => { }));
                 return;
             }
+            bool running;
             lock (speechQueue)
             {
                 foreach (MediaItem x in todo) speechQueue.Enqueue(x);
                 speechTotal += todo.Count;
+                // This flag is read and set under the lock the worker holds when it finds the
+                // queue empty and clears it, so either that worker picks these up or a new one
+                // starts. While a worker runs, it also picks up items queued after it started.
+                running = transcribing;
+                transcribing = true;
             }
             Toast(todo.Count == 1 ? "Generating subtitles from speech. This runs in the background."
                 : "Making " + todo.Count + " videos searchable in the background. Progress shows in the sidebar.", 4);
-            // This flag is only read and set on the UI thread. While a worker runs, it also picks
-            // up items queued after it started.
-            if (transcribing) return; // the worker drains whatever's queued, including these
-            transcribing = true;
+            if (running) return; // the worker drains whatever's queued, including these
             RunInBackground(TranscribeLoop);
         }
 
@@ -744,11 +747,12 @@ namespace Shimmer
             catch (Exception ex)
             {
                 // Without the engine, transcription is impossible, so drop whatever was queued.
-                lock (speechQueue) { speechQueue.Clear(); speechTotal = speechDone = 0; }
-                Ui(delegate { transcribing = false; SetStatus("speech", null); Toast("Couldn't download the speech engine: " + ex.Message, 6); });
+                lock (speechQueue) { speechQueue.Clear(); speechTotal = speechDone = 0; transcribing = false; }
+                Ui(delegate { SetStatus("speech", null); Toast("Couldn't download the speech engine: " + ex.Message, 6); });
                 return;
             }
             string lastError = null;
+            int failed, finished;
             for (; ; )
             {
                 MediaItem it;
@@ -756,8 +760,15 @@ namespace Shimmer
                 lock (speechQueue)
                 {
                     // The loop ends only when it finds the queue empty under the lock, so items
-                    // added mid-run are still processed.
-                    if (speechQueue.Count == 0) break;
+                    // added mid-run are still processed. The counts are reset and the flag cleared
+                    // under the same lock, so items queued after this start a new worker.
+                    if (speechQueue.Count == 0)
+                    {
+                        failed = speechFailed; finished = speechDone;
+                        speechTotal = speechDone = speechFailed = 0;
+                        transcribing = false;
+                        break;
+                    }
                     it = speechQueue.Dequeue();
                     // The position and total are read under the lock, because the UI thread may
                     // add to speechTotal at any time.
@@ -792,11 +803,8 @@ namespace Shimmer
                 finally { try { File.Delete(wav); } catch { } }
                 lock (speechQueue) speechDone++;
             }
-            int failed = speechFailed, finished = speechDone;
-            lock (speechQueue) speechTotal = speechDone = speechFailed = 0;
             Ui(delegate
             {
-                transcribing = false;
                 SetStatus("speech", null);
                 if (failed == 0) Toast(finished > 1 ? "Done. Search now finds words spoken in your videos." : "Speech to text finished.", 4);
                 else Toast(failed == finished ? "Couldn't transcribe " + lastError
