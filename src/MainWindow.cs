@@ -2638,9 +2638,9 @@ namespace Shimmer
                 };
                 lines.AddRange(folders.Select(f => "f|" + f));
                 lines.AddRange(recent.Select(r => "r|" + r));
-                // At most 500 resume entries are written. Numbers use the invariant culture, so
-                // the file reads back the same on any locale.
-                lines.AddRange(resume.Take(500).Select(kv => "p|" + kv.Key + "|" + kv.Value[0].ToString("0.#", inv) + "|" + kv.Value[1].ToString("0.#", inv)));
+                // At most 500 resume entries are written, the newest, which are added last.
+                // Numbers use the invariant culture, so the file reads back the same on any locale.
+                lines.AddRange(resume.Skip(Math.Max(0, resume.Count - 500)).Select(kv => "p|" + kv.Key + "|" + kv.Value[0].ToString("0.#", inv) + "|" + kv.Value[1].ToString("0.#", inv)));
                 // The folder is created first, because on a first run it doesn't exist yet.
                 Directory.CreateDirectory(Path.GetDirectoryName(settingsFile));
                 File.WriteAllLines(settingsFile, lines);
