@@ -25,15 +25,13 @@ namespace Shimmer
 
         public static List<Renderer> Discover()
         {
-            var M = new string[] { "M-SEARCH * HTTP/1.1\r\nHOST: 239.255.255.250:1900\r\nMAN: \"ssdp:discover\"\r\nMX: 2\r\nST: " + Service + "\r\n\r\n" };
             var found = new List<Renderer>();
             var seen = new HashSet<string>();
-            byte[] req = Encoding.ASCII.GetBytes(M[0]);
+            byte[] req = Encoding.ASCII.GetBytes("M-SEARCH * HTTP/1.1\r\nHOST: 239.255.255.250:1900\r\nMAN: \"ssdp:discover\"\r\nMX: 2\r\nST: " + Service + "\r\n\r\n");
             using (var u = new UdpClient(0))
             {
-                var ep = Ssdp;
                 // SSDP runs over UDP and may drop a packet, so the search is sent twice.
-                u.Send(req, req.Length, ep); u.Send(req, req.Length, ep);
+                u.Send(req, req.Length, Ssdp); u.Send(req, req.Length, Ssdp);
                 // Replies are collected for 3 seconds, one more than the MX of 2 that lets devices
                 // delay their answer.
                 var until = DateTime.Now.AddSeconds(3);
@@ -52,10 +50,10 @@ namespace Shimmer
                 {
                     var doc = new XmlDocument { XmlResolver = null };
                     using (var wc = new WebClient { Encoding = Encoding.UTF8 }) doc.LoadXml(wc.DownloadString(loc));
-                    var nsx = doc.GetElementsByTagName("URLBase");
+                    var urlBase = doc.GetElementsByTagName("URLBase");
                     // A description's URLBase, when present and non-empty, overrides the LOCATION
                     // address as the base for a relative controlURL.
-                    Uri baseUri = new Uri(nsx.Count > 0 && nsx[0].InnerText.Trim().Length > 0 ? nsx[0].InnerText.Trim() : loc);
+                    Uri baseUri = new Uri(urlBase.Count > 0 && urlBase[0].InnerText.Trim().Length > 0 ? urlBase[0].InnerText.Trim() : loc);
                     foreach (XmlElement svc in doc.GetElementsByTagName("service"))
                     {
                         string st = Child(svc, "serviceType");
@@ -251,7 +249,7 @@ namespace Shimmer
                     // A photo is served from the JPEG bytes built in Serve; a video is reopened
                     // from disk on every request, so concurrent range requests each get their own
                     // stream.
-                    using (Stream src = image != null ? (Stream)new MemoryStream(image) : File.OpenRead(file))
+                    using (Stream src = image != null ? new MemoryStream(image) : File.OpenRead(file))
                     {
                         long total = src.Length, start = 0, end = total - 1;
                         bool partial = false;
