@@ -379,11 +379,10 @@ namespace Shimmer
             // more careful gist comparison decides whether two visually-close photos really show the
             // same thing. OCR text rides along so menus/slides/documents still group together.
             int[] parent = Enumerable.Range(0, scanned).ToArray();
-            Func<int, int> root = null;
             // Union-find root lookup with path halving: each step points a node at its
             // grandparent, so later lookups on the same chain get shorter. The loop ends at the
             // index that is its own parent.
-            root = i => { while (parent[i] != i) { parent[i] = parent[parent[i]]; i = parent[i]; } return i; };
+            Func<int, int> root = i => { while (parent[i] != i) { parent[i] = parent[parent[i]]; i = parent[i]; } return i; };
             for (int i = 0; i < scanned; i++)
             {
                 ulong hi = photos[i].Value.Hash;
@@ -542,12 +541,11 @@ namespace Shimmer
             {
                 try
                 {
-                    string local = p;
-                    Microsoft.VisualBasic.FileIO.FileSystem.DeleteFile(local, Microsoft.VisualBasic.FileIO.UIOption.OnlyErrorDialogs, Microsoft.VisualBasic.FileIO.RecycleOption.SendToRecycleBin);
+                    Microsoft.VisualBasic.FileIO.FileSystem.DeleteFile(p, Microsoft.VisualBasic.FileIO.UIOption.OnlyErrorDialogs, Microsoft.VisualBasic.FileIO.RecycleOption.SendToRecycleBin);
                     // Removed from the library and the photo index at once, so the rebuilt cleanup
                     // view doesn't show the deleted file.
-                    library.RemoveAll(x => string.Equals(x.Path, local, StringComparison.OrdinalIgnoreCase));
-                    index.Forget(local);
+                    library.RemoveAll(x => string.Equals(x.Path, p, StringComparison.OrdinalIgnoreCase));
+                    index.Forget(p);
                     done++;
                 }
                 catch { }
@@ -620,14 +618,13 @@ namespace Shimmer
                     // as a real failure.
                     if (picks.Count == 0) throw new IOException("there's nothing usable in this view");
                     MediaTools.MakeReel(picks, music, dst, progress);
-                    Action finish = delegate
+                    Ui(delegate
                     {
                         reelBusy = false;
                         SetStatus("reel", null);
                         Toast("Your highlight reel is ready. It's saved in " + Path.GetDirectoryName(dst) + ".", 5);
                         OpenPath(dst);
-                    };
-                    Ui(finish);
+                    });
                 }
                 catch (Exception ex)
                 {
@@ -713,7 +710,7 @@ namespace Shimmer
             // nothing is uploaded because that worry stops people cold.
             if (!Whisper.Installed && !speechConsent)
             {
-                Menu(anchor != null ? anchor : (FrameworkElement)speechBtn,
+                Menu(anchor != null ? anchor : speechBtn,
                     "Speech to text runs on this PC (nothing is uploaded) using the free whisper.cpp engine.", null,
                     "Download it once (about 160 MB) and start", (Action)(() => { speechConsent = true; QueueTranscripts(items, anchor); }),
                     "Not now", (Action)(() => { }));
@@ -785,14 +782,13 @@ namespace Shimmer
                     // The cached transcript is dropped, so the next Get reads the newly written
                     // file.
                     Transcripts.Forget(it.Path); // re-read the caption for anything already on screen
-                    MediaItem done = it;
                     Ui(delegate
                     {
                         // Subtitles are loaded only if the same video is still open when this runs
                         // on the UI thread.
-                        if (current != null && current.Path == done.Path)
+                        if (current != null && current.Path == it.Path)
                         {
-                            LoadSubs(done.Path);
+                            LoadSubs(it.Path);
                             subsOn = true;     // show them as soon as they exist
                             UpdateCc();
                             Toast(subs.Count > 0 ? "Subtitles ready" : "No speech was found in this video.", 3);
@@ -886,8 +882,7 @@ namespace Shimmer
                 try
                 {
                     MediaTools.SaveClip(src, a, b, outPath, progress);
-                    Action finish = () => { SetStatus("clip", null); Toast("Clip saved to Videos\\Shimmer", 4); };
-                    Ui(finish);
+                    Ui(delegate { SetStatus("clip", null); Toast("Clip saved to Videos\\Shimmer", 4); });
                 }
                 catch (Exception ex) { try { File.Delete(outPath); } catch { } Ui(delegate { SetStatus("clip", null); Toast("Couldn't save the clip: " + ex.Message, 6); }); }
             });
@@ -990,10 +985,8 @@ namespace Shimmer
                     ContextMenu menu = new ContextMenu { PlacementTarget = castBtn, Placement = PlacementMode.Bottom };
                     foreach (Renderer r in found)
                     {
-                        // A copy for each menu item, so every click casts to its own renderer.
-                        Renderer pick = r;
                         MenuItem mi = new MenuItem { Header = "Cast to " + r.Name };
-                        mi.Click += (s, e) => StartCasting(pick);
+                        mi.Click += (s, e) => StartCasting(r);
                         menu.Items.Add(mi);
                     }
                     menu.IsOpen = true;
@@ -1438,9 +1431,8 @@ namespace Shimmer
         {
             folderList.Children.Clear();
             folderBtns.Clear();
-            foreach (string f in folders)
+            foreach (string path in folders)
             {
-                string path = f;
                 // TrimEnd lets a path ending in a backslash still yield its last folder name. A
                 // drive root gives an empty name, so the full path is shown instead.
                 string label = System.IO.Path.GetFileName(path.TrimEnd('\\'));
@@ -1727,14 +1719,13 @@ namespace Shimmer
                 BitmapSource bmp = Native.ShellThumb(job.Value, 256);
                 if (bmp != null)
                 {
-                    KeyValuePair<Image, string> j = job;
                     Dispatcher.BeginInvoke(new Action(delegate
                     {
-                        j.Key.Source = bmp;
+                        job.Key.Source = bmp;
                         // When the cache passes 1500 entries it is emptied instead of trimmed,
                         // which keeps the bookkeeping simple.
                         if (thumbCache.Count > 1500) thumbCache.Clear();
-                        thumbCache[j.Value] = bmp;
+                        thumbCache[job.Value] = bmp;
                     }), System.Windows.Threading.DispatcherPriority.Background);
                 }
             }
